@@ -1,0 +1,6 @@
+namespace UPScom.App.Server.Services;
+
+public interface IUpsSettingsUpdateService
+{
+	UpsSettingsUpdateService GetInstance();
+}

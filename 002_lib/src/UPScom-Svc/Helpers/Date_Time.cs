@@ -1,0 +1,29 @@
+using System;
+
+namespace UPScom.Lib.Helpers;
+    public static class Date_Time
+	{
+		public enum eRoundingDirection { up, down, nearest }
+			
+		public static DateTime RoundDateTime(DateTime dt, int minutes, eRoundingDirection direction)
+		{
+			TimeSpan TimeToAdd;
+
+			switch (direction)
+			{
+				case eRoundingDirection.up:
+					TimeToAdd = dt.Subtract(DateTime.MinValue).Add(new TimeSpan(0, minutes, 0));
+					break;
+
+				case eRoundingDirection.down:
+					TimeToAdd = dt.Subtract(DateTime.MinValue);
+					break;
+
+				default:
+					TimeToAdd = dt.Subtract(DateTime.MinValue).Add(new TimeSpan(0, minutes/2, 0));
+					break;
+			}
+
+			return DateTime.MinValue.Add(new TimeSpan(0, (int)TimeToAdd.TotalMinutes / minutes * minutes, 0));
+		}
+	}

@@ -1,0 +1,42 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace UPScom.Lib.Configuration
+{
+    /// <summary>
+    /// Extension methods for configuration binding and service registration
+    /// </summary>
+    public static class ConfigurationExtensions
+    {
+        /// <summary>
+        /// Add UPS configuration options to the service collection with proper binding and validation
+        /// </summary>
+        /// <param name="services">The service collection</param>
+        /// <param name="configuration">The configuration root</param>
+        /// <returns>The service collection for method chaining</returns>
+        public static IServiceCollection AddUpsConfiguration(this IServiceCollection services, IConfiguration configuration)
+        {
+            // Register individual configuration sections
+            services.AddOptions<ServerSettingsOptions>()
+                .Bind(configuration.GetSection(ServerSettingsOptions.SectionName))
+                .ValidateOnStart();
+
+            services.AddOptions<DeviceSettingsOptions>()
+                .Bind(configuration.GetSection(DeviceSettingsOptions.SectionName))
+                .ValidateOnStart();
+
+            services.AddOptions<EmailSettingsOptions>()
+                .Bind(configuration.GetSection(EmailSettingsOptions.SectionName))
+                .ValidateOnStart();
+
+            services.AddOptions<ShutdownSettingsOptions>()
+                .Bind(configuration.GetSection(ShutdownSettingsOptions.SectionName))
+                .ValidateOnStart();
+
+            // Add configuration change monitoring
+            services.AddSingleton<IConfigurationChangeMonitor, ConfigurationChangeMonitor>();
+
+            return services;
+        }
+    }
+}
