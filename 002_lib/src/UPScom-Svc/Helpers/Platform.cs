@@ -223,8 +223,9 @@ public static class Platform
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 
-                process.StartInfo.FileName = "command";
-                process.StartInfo.ArgumentList.Add("-v");
+                process.StartInfo.FileName = "sh";
+                process.StartInfo.ArgumentList.Add("-c");
+                process.StartInfo.ArgumentList.Add("command -v \"$0\"");
                 process.StartInfo.ArgumentList.Add(command ?? string.Empty);
 
                 process.Start();

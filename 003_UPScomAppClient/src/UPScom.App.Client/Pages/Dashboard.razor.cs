@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.JSInterop;
 using System;
 using System.Threading.Tasks;
-using UPScom.App.Client.Models;
 using UPScom.Lib.Models.Bases;
 using UPScom.Lib.Models.ViewModels;
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using UPScom.Lib.Abstractions;
 using UPScom.Lib.Configuration;
 
 namespace UPScom.Lib.Controllers.Ups;

@@ -1,0 +1,103 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using netDumbster.smtp;
+using UPScom.Lib.Configuration;
+using UPScom.Lib.Controllers.Ups;
+using UPScom.Lib.Helpers;
+using UPScom.Lib.Models.Bases;
+using UPScom.Lib.Models.Email;
+using UPScom.Lib.Models.OsShutdown;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UPScom.Tests;
+
+public class LibraryTests
+{
+    [Fact]
+    public async Task EditingTheEmailSectionOfTheConfigFileIsLoggedByModernUpsController()
+    {
+        string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "UPScomConfig.json");
+        UPScomConfig.WriteObjectToJsonFile(new AppConfigRoot(), file);
+        IConfiguration config = new ConfigurationBuilder().AddJsonFile(file, optional: false, reloadOnChange: true).Build();
+        var log = new ListLoggerProvider();
+        var services = new ServiceCollection().AddLogging(b => b.AddProvider(log)).AddUpsConfiguration(config);
+        services.AddSingleton<ModernUpsController>();
+        using var provider = services.BuildServiceProvider();
+        provider.GetRequiredService<ModernUpsController>();
+
+        var changed = new AppConfigRoot();
+        changed.EmailSettings.SMTPServer = "mail.example.org";
+        UPScomConfig.WriteObjectToJsonFile(changed, file);
+
+        await Wait.For(() => log.Messages.Any(m => m.StartsWith("Email settings changed")), "the e-mail change logged");
+    }
+
+    [Fact]
+    public void CheckIfCommandIsPresentFindsOnlyExistingCommands()
+    {
+        Assert.True(Platform.CheckIfCommandIsPresent("sh"));
+        Assert.False(Platform.CheckIfCommandIsPresent("no-such-command-upscom"));
+    }
+
+    [Fact]
+    public void EventLogIsReadBackAndReset()
+    {
+        var fileLogger = new UPSComFileLogger();
+        fileLogger.WriteEvent("Input power fail; on battery", LogEventEntry.LogType.WARNING);
+        LogEventEntry last = fileLogger.GetAllLogEvents()![^1];
+        Assert.Equal(LogEventEntry.LogType.WARNING, last.Type);
+        Assert.Equal("Input power fail; on battery", last.Message);
+        Assert.InRange(DateTime.Now - last.Time, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+
+        fileLogger.ResetAllLogEvents();
+        Assert.Equal("Logs deleted", Assert.Single(fileLogger.GetAllLogEvents()!).Message);
+    }
+
+    [Fact]
+    public async Task HtmlEmailIsDeliveredBySmtp()
+    {
+        using var smtp = SimpleSmtpServer.Start();
+        var email = new MimeSmtpEmail();
+        email.SmtpServer.Value = "127.0.0.1";
+        email.SmtpPort.Value = smtp.Configuration.Port;
+        email.SenderAddress.Value = "ups@example.org";
+        email.ReceiverAddress.Value = "admin@example.org";
+
+        await email.Send_HTML_Email("Warning: Power Fail detected!", "<b>Power Fail</b>", CancellationToken.None);
+
+        var mail = Assert.Single(smtp.ReceivedEmail);
+        Assert.Equal("Warning: Power Fail detected!", mail.Subject);
+        Assert.Equal("admin@example.org", Assert.Single(mail.ToAddresses).Address);
+        Assert.Contains("<b>Power Fail</b>", mail.MessageParts[0].BodyData);
+    }
+
+    [Fact]
+    public void EmailSettingsChangeIsDetectedAndApplied()
+    {
+        var email = new MimeSmtpEmail(NullLogger<MimeSmtpEmail>.Instance, new EmailSettings());
+        Assert.False(email.HasSettingsChanged(new EmailSettings()));
+
+        var changed = new EmailSettings { MailOnUsbFail = true };
+        Assert.True(email.HasSettingsChanged(changed));
+        email.SetNewEmailSettings(changed);
+        Assert.True(email.MailOnConnectionFail.Value);
+        Assert.False(email.HasSettingsChanged(changed));
+    }
+
+    [Fact]
+    public void ShutdownSettingsChangeIsDetectedAndApplied()
+    {
+        var shutdown = new ShutdownOs(NullLogger<ShutdownOs>.Instance, new ShutdownSettings());
+        Assert.False(shutdown.HasSettingsChanged(new ShutdownSettings()));
+
+        var changed = new ShutdownSettings();
+        changed.StartAppBeforeShutdown.Value.WorkingDirectory = "/tmp";
+        Assert.True(shutdown.HasSettingsChanged(changed));
+        shutdown.SetNewShutdownSettings(changed);
+        Assert.Equal("/tmp", shutdown.RunProgram.Value.WorkingDirectory);
+        Assert.False(shutdown.HasSettingsChanged(changed));
+    }
+}
