@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 
 namespace UPScom.Tests;
@@ -32,5 +33,66 @@ internal static class Wait
                 Assert.Fail("Timed out waiting for: " + what);
             await Task.Delay(100);
         }
+    }
+}
+
+internal static class Paths
+{
+    private static readonly DirectoryInfo testBin = new(AppContext.BaseDirectory);
+
+    /// <summary>
+    /// Build configuration of this test run (Debug or Release)
+    /// </summary>
+    private static string Configuration => testBin.Parent!.Name;
+
+    public static string Repository
+    {
+        get
+        {
+            DirectoryInfo dir = testBin;
+            while (!File.Exists(Path.Combine(dir.FullName, "UPScom.slnx")))
+                dir = dir.Parent!;
+            return dir.FullName;
+        }
+    }
+
+    public static string StandIn => Path.Combine(Repository, "stubs", "UpsDevice", "bin", Configuration, "net10.0", "UpsDevice.dll");
+
+    public static string ServerBin => Path.Combine(Repository, "001_talsatec", "src", "talsatec", "UPScom.Opensource", "UPScom.App.Server", "bin", Configuration, "net10.0");
+}
+
+/// <summary>
+/// The UPS device stand-in of stubs/UpsDevice, run as a child process on a port of its own.
+/// </summary>
+internal sealed class UpsStandIn : IDisposable
+{
+    private readonly Process process;
+
+    public string Port { get; } = Path.Combine(Path.GetTempPath(), "ttyUPS-" + Guid.NewGuid().ToString("N")[..8]);
+
+    public UpsStandIn(string deviceName = "UPSI-2406DP2")
+    {
+        process = Process.Start(new ProcessStartInfo("dotnet", [Paths.StandIn, Port, deviceName])
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true
+        })!;
+        process.StandardOutput.ReadLine();
+    }
+
+    /// <summary>
+    /// Types a command on the stand-in's input and waits until it has taken it.
+    /// </summary>
+    public void Send(string command)
+    {
+        process.StandardInput.WriteLine(command);
+        process.StandardOutput.ReadLine();
+    }
+
+    public void Dispose()
+    {
+        process.Kill();
+        process.WaitForExit();
+        File.Delete(Port);
     }
 }

@@ -201,8 +201,7 @@ public static class Platform
         return arg.Replace("\\", "\\\\")
                  .Replace("\"", "\\\"")
                  .Replace("$", "\\$")
-                 .Replace("`", "\\`")
-                 .Replace("!", "\\!");
+                 .Replace("`", "\\`");
     }
 
 	#region Linux Interops
