@@ -39,7 +39,7 @@ public class BroadcastSettingsHub : Hub<IBroadcastSettings>
 	public async Task ShutdownSettingsChanged(ShutdownOs obj)
 	{
 		await _upsCtrl.GetInstance().Hub_SaveShutdownConfig(obj);
-		await Clients.All.ReceiveAllShutdownSettings(obj);
+		await Clients.Others.ReceiveAllShutdownSettings(obj);
 	}
 
 	public async Task SendEmailSettings()
@@ -50,7 +50,7 @@ public class BroadcastSettingsHub : Hub<IBroadcastSettings>
 	public async Task EmailSettingsChanged(MimeSmtpEmail obj)
 	{
 		await _upsCtrl.GetInstance().Hub_SaveEmailConfig(obj);
-		await Clients.All.ReceiveAllEmailSettings(obj);
+		await Clients.Others.ReceiveAllEmailSettings(obj);
 	}
 
 	public async Task SendAppVersion()
