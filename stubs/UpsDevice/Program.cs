@@ -154,6 +154,8 @@ class UpsState
 
     public byte[] Shutdown()
     {
+        if (!ShutdownReceived)
+            Console.WriteLine("shutdown signal received");
         ShutdownReceived = true;
         return [];
     }

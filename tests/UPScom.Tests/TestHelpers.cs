@@ -69,6 +69,7 @@ internal sealed class UpsStandIn : IDisposable
     private readonly Process process;
 
     public string Port { get; } = Path.Combine(Path.GetTempPath(), "ttyUPS-" + Guid.NewGuid().ToString("N")[..8]);
+    public ConcurrentQueue<string> Output { get; } = new();
 
     public UpsStandIn(string deviceName = "UPSI-2406DP2")
     {
@@ -77,7 +78,9 @@ internal sealed class UpsStandIn : IDisposable
             RedirectStandardInput = true,
             RedirectStandardOutput = true
         })!;
-        process.StandardOutput.ReadLine();
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) Output.Enqueue(e.Data); };
+        process.BeginOutputReadLine();
+        Wait.For(() => File.Exists(Port), "the stand-in's port").GetAwaiter().GetResult();
     }
 
     /// <summary>
@@ -86,7 +89,7 @@ internal sealed class UpsStandIn : IDisposable
     public void Send(string command)
     {
         process.StandardInput.WriteLine(command);
-        process.StandardOutput.ReadLine();
+        Wait.For(() => Output.Contains("ok: " + command), command).GetAwaiter().GetResult();
     }
 
     public void Dispose()
