@@ -70,6 +70,11 @@ internal sealed class ServerProcess : IDisposable
 
     public bool HasExited => process.HasExited;
 
+    /// <summary>
+    /// Asks the server to stop, as Ctrl+C or a service manager does.
+    /// </summary>
+    public void Terminate() => Process.Start("kill", ["-TERM", process.Id.ToString()])!.WaitForExit();
+
     public async Task<HubConnection> ConnectAsync(string path, Action<HubConnection> handlers)
     {
         HubConnection hub = new HubConnectionBuilder().WithUrl(Url + path).Build();

@@ -212,4 +212,14 @@ public class ServerTests
         await Wait.For(() => server.Output.Contains("Shutdown Settings in configuration file has changed."), "the shutdown settings reloaded");
         await Wait.For(() => server.Output.Contains("Broadcast notifications setting changed from True to False"), "the broadcast setting reloaded");
     }
+
+    [Fact]
+    public async Task ServerStopsWhenAskedWhileReadingTheDevice()
+    {
+        using var standIn = new UpsStandIn();
+        using var server = new ServerProcess(c => c.DeviceSettings.DevicePort = standIn.Port);
+        await WaitForDeviceAsync(server);
+        server.Terminate();
+        await Wait.For(() => server.HasExited, "the server's exit", 10);
+    }
 }

@@ -24,6 +24,7 @@ namespace UPScom.App.Server.Services
         public override Task StopAsync(CancellationToken cancellationToken)
         {
             _logger.LogInformation("UPS Service Worker is stopping");
+            _upsCtrl.Stop();
             return base.StopAsync(cancellationToken);
         }
 
