@@ -201,6 +201,11 @@ public class ServerTests
         using var server = new ServerProcess(c => c.DeviceSettings.DevicePort = "/tmp/no-such-ups");
         server.EditConfig(c => c.DeviceSettings.DevicePort = standIn.Port);
         await WaitForDeviceAsync(server);
+        standIn.Send("mute");
+        await Wait.For(() => !ReceiveAllValuesAsync(server).Result.Controller.IsDeviceConnected, "the connection lost on the new port", 30);
+        standIn.Send("unmute");
+        await WaitForDeviceAsync(server);
+        Assert.Single(server.Output, line => line == "Peripheral connection to the device established.");
 
         server.EditConfig(c =>
         {

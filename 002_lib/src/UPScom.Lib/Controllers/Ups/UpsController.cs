@@ -113,6 +113,8 @@ public class UpsController : IUpsController
 
 				Stop();
 				appConfigRoot.DeviceSettings = conf.DeviceSettings;
+				portManager.IOErrorReceived += PortManager_IOErrorReceived;
+				Controller.PropertyChanged -= Controller_PropertyChanged;
 				Start();
 			}
 			if (Email.HasSettingsChanged(conf.EmailSettings))
