@@ -99,5 +99,6 @@ internal sealed class ServerProcess : IDisposable
         if (!process.HasExited)
             process.Kill(true);
         process.WaitForExit();
+        Directory.Delete(Dir, true);
     }
 }
