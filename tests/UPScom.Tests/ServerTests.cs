@@ -33,6 +33,20 @@ public class ServerTests
         }
     }
 
+    /// <summary>
+    /// Calls the hub method again until its answers fulfil the condition.
+    /// </summary>
+    private static async Task AskUntilAsync(HubConnection hub, string method, Func<bool> condition, string what)
+    {
+        DateTime end = DateTime.Now.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < end, "Timed out waiting for: " + what);
+            await hub.SendAsync(method);
+            await Task.Delay(200);
+        }
+    }
+
     [Fact]
     public async Task FirstStartWritesTheConfigAndServesTheClient()
     {
@@ -92,12 +106,7 @@ public class ServerTests
         Assert.Equal("mail.example.org", UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPServer);
 
         received.Clear();
-        await Wait.For(() =>
-        {
-            hub.SendAsync("SendEmailSettings").Wait();
-            Thread.Sleep(200);
-            return received.Any(e => e.SmtpServer.Value == "mail.example.org");
-        }, "the reloaded settings in the controller");
+        await AskUntilAsync(hub, "SendEmailSettings", () => received.Any(e => e.SmtpServer.Value == "mail.example.org"), "the reloaded settings in the controller");
     }
 
     [Fact]
@@ -120,12 +129,7 @@ public class ServerTests
         Assert.Equal((true, "/bin/true"), (saved.ShutdownByTime.Enabled, saved.StartAppBeforeShutdown.Value.ProgramName));
 
         received.Clear();
-        await Wait.For(() =>
-        {
-            hub.SendAsync("SendShutdownSettings").Wait();
-            Thread.Sleep(200);
-            return received.Any(s => s.ShutdownByTime.Value == 3723);
-        }, "the reloaded settings in the controller");
+        await AskUntilAsync(hub, "SendShutdownSettings", () => received.Any(s => s.ShutdownByTime.Value == 3723), "the reloaded settings in the controller");
     }
 
     [Fact]
@@ -134,12 +138,7 @@ public class ServerTests
         using var server = new ServerProcess(c => { });
         var received = new ConcurrentQueue<List<LogEventEntry>>();
         await using HubConnection hub = await server.ConnectAsync(ServerProcess.BroadcastSettingsHubPath, h => h.On<List<LogEventEntry>>("ReceiveAllEventLogs", received.Enqueue));
-        await Wait.For(() =>
-        {
-            hub.SendAsync("SendAllEventLogs").Wait();
-            Thread.Sleep(200);
-            return received.Any(logs => logs.Any(e => e.Message == "UPScom Server started." && e.Type == LogEventEntry.LogType.INFO));
-        }, "the start logged");
+        await AskUntilAsync(hub, "SendAllEventLogs", () => received.Any(logs => logs.Any(e => e.Message == "UPScom Server started." && e.Type == LogEventEntry.LogType.INFO)), "the start logged");
 
         received.Clear();
         await hub.SendAsync("ResetAllEventLogs");
