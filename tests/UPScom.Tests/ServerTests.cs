@@ -197,7 +197,8 @@ public class ServerTests
     public async Task EditedConfigFileTakesEffectWhileRunning()
     {
         using var standIn = new UpsStandIn();
-        using var server = new ServerProcess(c => c.DeviceSettings.DevicePort = "/tmp/no-such-ups");
+        using var server = new ServerProcess(c => { });
+        // DevicePort is "Auto", as on a first start: the edit lands while that search goes through the ports
         server.EditConfig(c => c.DeviceSettings.DevicePort = standIn.Port);
         await WaitForDeviceAsync(server);
         standIn.Send("mute");
@@ -215,6 +216,7 @@ public class ServerTests
         await Wait.For(() => server.Output.Contains("Email Settings in configuration file has changed."), "the e-mail settings reloaded");
         await Wait.For(() => server.Output.Contains("Shutdown Settings in configuration file has changed."), "the shutdown settings reloaded");
         await Wait.For(() => server.Output.Contains("Broadcast notifications setting changed from True to False"), "the broadcast setting reloaded");
+        Assert.False(server.HasExited);
     }
 
     [Fact]

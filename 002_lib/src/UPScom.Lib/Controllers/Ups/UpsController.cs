@@ -42,6 +42,8 @@ public class UpsController : IUpsController
 	private readonly FoundDeviceClass foundDevice = new();
 	private readonly System.Timers.Timer timerSearchDevice = new();
 	private int startupDeviceSearchCounter = 10;
+	private readonly SemaphoreSlim searchDeviceLock = new(1, 1);
+	private int searchDeviceRun = 0; // counts the stops of the device search: a search started before the last stop ends without effect
 	public UPSComFileLogger fileLogger = new();
 	private readonly System.Timers.Timer _shutdownCountdown = new();
 	private bool isShutdownCounterStarted = false;
@@ -143,9 +145,12 @@ public class UpsController : IUpsController
 	{
 		_logger.LogInformation("UPS controller is starting...");
 		
+		int run = searchDeviceRun;
 		StartDeviceAutoSearch();
 		fileLogger.WriteEvent("UPScom Server started.", LogEventEntry.LogType.INFO);
 		await SendStartupEmail();
+		if (run != searchDeviceRun)
+			return;
 		Controller.IsDeviceConnected = true;
 
 		Controller.PropertyChanged += Controller_PropertyChanged;
@@ -323,41 +328,56 @@ public class UpsController : IUpsController
 	{
 		_logger.LogInformation("Starting UPS device search...");
 
-		if ((await SearchUpsDeviceAndPortAsync("AUTO", appConfigRoot.DeviceSettings.DevicePort)) == false)
+		int run = searchDeviceRun;
+		await searchDeviceLock.WaitAsync();
+		try
 		{
-			timerSearchDevice.Interval = 1000;
-			timerSearchDevice.AutoReset = true;
-			timerSearchDevice.Elapsed += TimerSearchDevice_Elapsed;
-			timerSearchDevice.Start();
-		}
-		else
-		{
-			SetAndOpenFoundDevice();
-			if (portManager.IsOpen == true)
+			if ((await SearchUpsDeviceAndPortAsync(run, "AUTO", appConfigRoot.DeviceSettings.DevicePort)) == false)
 			{
-				Controller.IsDeviceConnected = true;
-				StartDeviceQuery();
-				await Task.Delay(2000);
-				BindStatusChangeEvents();
+				if (run != searchDeviceRun)
+					return;
+				timerSearchDevice.Interval = 1000;
+				timerSearchDevice.AutoReset = true;
+				timerSearchDevice.Elapsed += TimerSearchDevice_Elapsed;
+				timerSearchDevice.Start();
 			}
+			else
+			{
+				SetAndOpenFoundDevice();
+				if (portManager.IsOpen == true)
+				{
+					Controller.IsDeviceConnected = true;
+					StartDeviceQuery();
+					await Task.Delay(2000);
+					BindStatusChangeEvents();
+				}
+			}
+		}
+		finally
+		{
+			searchDeviceLock.Release();
 		}
 	}
 	private void StopDeviceAutoSearch()
 	{
 		timerSearchDevice.Stop();
+		Interlocked.Increment(ref searchDeviceRun);
 		_logger.LogInformation("Stopping UPS device search...");
 		timerSearchDevice.Elapsed -= TimerSearchDevice_Elapsed;
 		Controller.IsDeviceConnected = false;
 	}
 	private void TimerSearchDevice_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
 	{
+		int run = searchDeviceRun;
+		if (!searchDeviceLock.Wait(0))
+			return; // a search is running
 		_ = Task.Run(async () =>
 		{
 			System.Timers.Timer tmr = (System.Timers.Timer)sender!;
 			tmr.Stop();
 			try
 			{
-				if (await SearchUpsDeviceAndPortAsync("AUTO", appConfigRoot.DeviceSettings.DevicePort) == true)
+				if (await SearchUpsDeviceAndPortAsync(run, "AUTO", appConfigRoot.DeviceSettings.DevicePort) == true)
 				{
 					SetAndOpenFoundDevice();
 					if (portManager.IsOpen == true)
@@ -373,7 +393,7 @@ public class UpsController : IUpsController
 						tmr.Start(); // Restart search timer
 					}
 				}
-				else
+				else if (run == searchDeviceRun)
 				{
 					tmr.Start(); // Restart search timer
 				}
@@ -381,7 +401,12 @@ public class UpsController : IUpsController
 			catch (Exception ex)
 			{
 				_logger.LogError(ex, "Error in device search timer");
-				tmr.Start(); // Restart search timer on error
+				if (run == searchDeviceRun)
+					tmr.Start(); // Restart search timer on error
+			}
+			finally
+			{
+				searchDeviceLock.Release();
 			}
 		});
 	}
@@ -395,7 +420,7 @@ public class UpsController : IUpsController
 		portManager.PortName = foundDevice.DevicePort;
 		portManager.Open();
 	}
-	private async Task<bool> SearchUpsDeviceAndPortAsync(string name = "AUTO", string comport = "AUTO")
+	private async Task<bool> SearchUpsDeviceAndPortAsync(int run, string name = "AUTO", string comport = "AUTO")
 	{
 		foundDevice.DeviceName = string.Empty;
 		foundDevice.DevicePort = string.Empty;
@@ -427,6 +452,8 @@ public class UpsController : IUpsController
 			foreach (string port in comPortArray)
 			{
 				string? devName = await queryDeviceNameFromDeviceAsync(port);
+				if (run != searchDeviceRun)
+					return false; // stopped meanwhile
 				foreach (string name1 in UpsDevice.deviceClassInfo.RegisteredDeviceName)
 				{
 					if (devName != null && devName.Equals(name1, StringComparison.InvariantCultureIgnoreCase))
