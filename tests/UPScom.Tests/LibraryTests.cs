@@ -2,10 +2,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using netDumbster.smtp;
 using UPScom.Lib.Configuration;
 using UPScom.Lib.Controllers.Ups;
 using UPScom.Lib.Helpers;
+using UPScom.Lib.IO.SerialPort;
 using UPScom.Lib.Models.Bases;
 using UPScom.Lib.Models.Email;
 using UPScom.Lib.Models.OsShutdown;
@@ -36,6 +38,22 @@ public class LibraryTests
     }
 
     [Fact]
+    public void OutOfRangeSettingsAreRefusedAtStart()
+    {
+        var root = new AppConfigRoot();
+        root.ServerSettings.TCPPort = "70000";
+        root.ShutdownSettings.ShutdownByTime.Value = 0;
+        string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "UPScomConfig.json");
+        UPScomConfig.WriteObjectToJsonFile(root, file);
+        IConfiguration config = new ConfigurationBuilder().AddJsonFile(file).Build();
+        using var provider = new ServiceCollection().AddUpsConfiguration(config).BuildServiceProvider();
+
+        var error = Assert.Throws<AggregateException>(() => provider.GetRequiredService<IStartupValidator>().Validate());
+        Assert.Contains(error.InnerExceptions, e => e.Message.Contains("TCP Port must be between 1 and 65535"));
+        Assert.Contains(error.InnerExceptions, e => e.Message.Contains("Shutdown time must be between 1 and 3600 seconds"));
+    }
+
+    [Fact]
     public void CheckIfCommandIsPresentFindsOnlyExistingCommands()
     {
         Assert.True(Platform.CheckIfCommandIsPresent("sh"));
@@ -45,15 +63,33 @@ public class LibraryTests
     [Fact]
     public void EventLogIsReadBackAndReset()
     {
-        var fileLogger = new UPSComFileLogger();
-        fileLogger.WriteEvent("Input power fail; on battery", LogEventEntry.LogType.WARNING);
-        LogEventEntry last = fileLogger.GetAllLogEvents()![^1];
+        new UPSComFileLogger().WriteEvent("Input power fail; on battery", LogEventEntry.LogType.WARNING);
+        // read and reset by loggers that have written nothing yet, as after a restart
+        LogEventEntry last = new UPSComFileLogger().GetAllLogEvents()![^1];
         Assert.Equal(LogEventEntry.LogType.WARNING, last.Type);
         Assert.Equal("Input power fail; on battery", last.Message);
         Assert.InRange(DateTime.Now - last.Time, TimeSpan.Zero, TimeSpan.FromMinutes(1));
 
-        fileLogger.ResetAllLogEvents();
-        Assert.Equal("Logs deleted", Assert.Single(fileLogger.GetAllLogEvents()!).Message);
+        new UPSComFileLogger().ResetAllLogEvents();
+        Assert.Equal("Logs deleted", Assert.Single(new UPSComFileLogger().GetAllLogEvents()!).Message);
+    }
+
+    [Fact]
+    public void WordWrapKeepsTheBreakCharacters()
+    {
+        string text = "UPScom: Input power fail! System shutdown in 00:05:00 (by time).";
+        string wrapped = text.WordWrap(20);
+        Assert.Contains(Environment.NewLine, wrapped);
+        Assert.Equal(text, wrapped.Replace(Environment.NewLine, ""));
+    }
+
+    [Fact]
+    public void SerialPortManagerLogsToAnyLoggerOrNone()
+    {
+        var log = new ListLoggerProvider();
+        Assert.Equal(-1, new SerialPortManager("/tmp/no-such-ups", 38400, log).Open());
+        Assert.Contains(log.Messages, m => m.Contains("Port '/tmp/no-such-ups' is not present"));
+        Assert.Equal(-1, new SerialPortManager("/tmp/no-such-ups", 38400, null!).Open());
     }
 
     [Fact]

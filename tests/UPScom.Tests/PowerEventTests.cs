@@ -63,7 +63,8 @@ public class PowerEventTests
             c.ShutdownSettings.StartAppBeforeShutdown = new()
             {
                 Enabled = true,
-                Value = new() { ProgramName = "/bin/sh", Arguments = $"-c \"pwd > {programOutput}; echo $0 >> {programOutput}\" argument", WorkingDirectory = "/tmp" }
+                // more on its error output than a pipe holds
+                Value = new() { ProgramName = "/bin/sh", Arguments = $"-c \"pwd > {programOutput}; echo $0 >> {programOutput}; yes | head -c 100000 >&2\" argument", WorkingDirectory = "/tmp" }
             };
         });
         await WaitForDeviceEventsAsync(server);

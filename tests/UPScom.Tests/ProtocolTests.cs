@@ -66,4 +66,19 @@ public class ProtocolTests
         Assert.Equal(80, ups.Battery.Soc.Value);
 
     }
+
+    [Fact]
+    public void ParameterSetOfAnotherSizeIsRefused()
+    {
+        var parameter = new UpsParameter();
+        Assert.Throws<ArgumentException>(() => parameter.SetParamterFields(new byte[11]));
+        Assert.Throws<ArgumentException>(() => parameter.SetParamterFields(new byte[8]));
+    }
+
+    [Fact]
+    public void MilliValuesAreShownInWholeUnitsWithTheirFraction()
+    {
+        Assert.Equal("12.34", UpsValue.ConvertMilliValueToDeciString(new UpsValue<ushort> { Value = 12340 }));
+        Assert.Equal("-1.50", UpsValue.ConvertMilliValueToDeciString(new UpsValue<short> { Value = -1500 }));
+    }
 }

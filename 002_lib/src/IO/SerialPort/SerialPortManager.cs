@@ -17,7 +17,7 @@ namespace UPScom.Lib.IO.SerialPort;
 
 public class SerialPortManager : IUPSCoreIO, IDisposable
 {
-    private readonly ILogger<SerialPortManager> _logger;
+    private readonly ILogger _logger;
     private bool disposedValue;
     private bool _saverIsOpen;
     public readonly System.IO.Ports.SerialPort serialPort = new ();
@@ -63,7 +63,7 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
 
     public SerialPortManager(string portname, int baudrate, ILogger logger) : this(null!)
     {
-        _logger = (ILogger<SerialPortManager>)logger;
+        _logger = logger ?? NullLogger<SerialPortManager>.Instance;
         serialPort.PortName = portname;
         serialPort.BaudRate = baudrate;
     }

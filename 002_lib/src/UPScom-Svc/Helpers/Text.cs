@@ -42,12 +42,13 @@ namespace UPScom.Lib.Helpers;
                 }
 
                 string[] words = line.Split(wordBreakChars);
+                int breakCharIndex = -1; // index in line of the break char that ended the word before
 
                 for (int wordIndex = 0; wordIndex < words.Length; wordIndex++) {
                     string currentWord = words[wordIndex];
 
                     if (wordIndex != 0) {
-                        pageWriter.Append(" ");
+                        pageWriter.Append(line[breakCharIndex]);
                         currentLineLength++;
                     }
 
@@ -58,6 +59,7 @@ namespace UPScom.Lib.Helpers;
 
                     pageWriter.Append(currentWord);
                     currentLineLength += currentWord.Length;
+                    breakCharIndex += currentWord.Length + 1;
                 }
             }
             

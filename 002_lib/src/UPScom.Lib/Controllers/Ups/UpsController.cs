@@ -1216,8 +1216,9 @@ public class UpsController : IUpsController
 			{
 				_logger.LogInformation($"Run Program before shutdown enabled: Starting \"{Shutdown.RunProgram.Value.ProgramName} {Shutdown.RunProgram.Value.Arguments}\" on working directory \"{Shutdown.RunProgram.Value.WorkingDirectory}\"");
 				proc.Start();
+				Task<string> programErrorRead = proc.StandardError.ReadToEndAsync(); // read both pipes at once: a full one would block the program
 				string? programOutput = proc.StandardOutput.ReadToEnd();
-				string? programError = proc.StandardError.ReadToEnd();
+				string? programError = await programErrorRead;
 				proc.WaitForExit();
 				_logger.LogDebug(programOutput);
 				_logger.LogError(programError);
@@ -1241,19 +1242,22 @@ public class UpsController : IUpsController
 			else
 				exitType |= ExitWindows.ForceIfHung;
 
-			Debugger.Break();
+			if (Debugger.IsAttached)
+				Debugger.Break();
 			WindowsPowerUtilities.ExitWindows(exitType, shutdownReason, true);
 		}
 		else if (Platform.IsLinux())
 		{
 			if (Shutdown.ForceShutdown.Value)
 			{
-				Debugger.Break();
+				if (Debugger.IsAttached)
+					Debugger.Break();
 				LinuxPowerUtilities.PowerOff();
 			}
 			else
 			{
-				Debugger.Break();
+				if (Debugger.IsAttached)
+					Debugger.Break();
 				LinuxPowerUtilities.ShutdownPerScript();
 			}
 		}

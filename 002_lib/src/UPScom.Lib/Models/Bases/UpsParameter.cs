@@ -129,8 +129,9 @@ public class UpsParameter : NotifyPropertyChanged
             IsEnabled           = BitConverter.ToBoolean(isEnabledSpan);
             Value               = BitConverter.ToUInt16(valueSpan);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            throw new ArgumentException($"A parameter set has {SIZE_OF_PARAMETER_SET} bytes, not {para.Length}.", nameof(para), ex);
         }
     }
 }

@@ -214,21 +214,23 @@ namespace UPScom.Lib.Models.Bases
             switch (typeName)
             {
                 case "UInt16":
-                    return ((UInt16)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                    return (((UpsValue<UInt16>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "UInt32":
-                    return ((UInt32)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                    return (((UpsValue<UInt32>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "UInt64":
-                    return ((UInt64)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                    return (((UpsValue<UInt64>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "Doubel":
-                    return ((Double)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                case "Double":
+                    return (((UpsValue<Double>)valueObj).Value / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "Int16":
-                    return ((Int16)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                    return (((UpsValue<Int16>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "Int32":
-                    return ((Int32)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                    return (((UpsValue<Int32>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "Int64":
-                    return ((Int64)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                    return (((UpsValue<Int64>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "Float":
-                    return ((float)valueObj / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                case "Single":
+                    return (((UpsValue<float>)valueObj).Value / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
 
                 default:
                     return null;

@@ -19,18 +19,22 @@ namespace UPScom.Lib.Configuration
             // Register individual configuration sections
             services.AddOptions<ServerSettingsOptions>()
                 .Bind(configuration.GetSection(ServerSettingsOptions.SectionName))
+                .ValidateDataAnnotations()
                 .ValidateOnStart();
 
             services.AddOptions<DeviceSettingsOptions>()
                 .Bind(configuration.GetSection(DeviceSettingsOptions.SectionName))
+                .ValidateDataAnnotations()
                 .ValidateOnStart();
 
+            // E-mail without data annotation validation: its required addresses would refuse a configuration with e-mail unused
             services.AddOptions<EmailSettingsOptions>()
                 .Bind(configuration.GetSection(EmailSettingsOptions.SectionName))
                 .ValidateOnStart();
 
             services.AddOptions<ShutdownSettingsOptions>()
                 .Bind(configuration.GetSection(ShutdownSettingsOptions.SectionName))
+                .ValidateDataAnnotations()
                 .ValidateOnStart();
 
             // Add configuration change monitoring

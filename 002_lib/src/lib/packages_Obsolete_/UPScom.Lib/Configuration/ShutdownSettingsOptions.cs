@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using Microsoft.Extensions.Options;
 
 namespace UPScom.Lib.Configuration
 {
@@ -10,8 +11,11 @@ namespace UPScom.Lib.Configuration
         public const string SectionName = "ShutdownSettings";
 
         public bool ForceShutdown { get; set; } = false;
+        [ValidateObjectMembers]
         public ShutdownByTimeSettings ShutdownByTime { get; set; } = new();
+        [ValidateObjectMembers]
         public ShutdownBySOCSettings ShutdownBySOC { get; set; } = new();
+        [ValidateObjectMembers]
         public StartAppSettings StartAppBeforeShutdown { get; set; } = new();
     }
 
@@ -43,6 +47,7 @@ namespace UPScom.Lib.Configuration
     public class StartAppSettings
     {
         public bool Enabled { get; set; } = false;
+        [ValidateObjectMembers]
         public AppExecutionSettings Value { get; set; } = new();
     }
 

@@ -25,6 +25,7 @@ namespace UPScom.Lib.Controllers.Ups
 
         public List<LogEventEntry>? GetAllLogEvents()
         {
+            createFile(); // sets logFileName, so that the files are found before the first event of this process
             string[] files = Directory.GetFiles(Path.GetDirectoryName(logFileName), "Events_*.log");
 
             List<LogEventEntry> eventsList = new List<LogEventEntry>();
@@ -53,6 +54,7 @@ namespace UPScom.Lib.Controllers.Ups
 
         public void ResetAllLogEvents()
         {
+            createFile(); // sets logFileName, as GetAllLogEvents does
             deleteFiles();
             WriteEvent("Logs deleted", LogEventEntry.LogType.INFO);
         }
