@@ -75,9 +75,10 @@ internal sealed class ServerProcess : IDisposable
     /// </summary>
     public void Terminate() => Process.Start("kill", ["-TERM", process.Id.ToString()])!.WaitForExit();
 
-    public async Task<HubConnection> ConnectAsync(string path, Action<HubConnection> handlers)
+    /// <param name="host">the server's address the client connects to; another than 127.0.0.1 acts as a page on another computer</param>
+    public async Task<HubConnection> ConnectAsync(string path, Action<HubConnection> handlers, string host = "127.0.0.1")
     {
-        HubConnection hub = new HubConnectionBuilder().WithUrl(Url + path).Build();
+        HubConnection hub = new HubConnectionBuilder().WithUrl($"http://{host}:{Port}{path}").Build();
         handlers(hub);
         await hub.StartAsync();
         return hub;

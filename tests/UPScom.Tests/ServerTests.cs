@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.SignalR.Client;
 using UPScom.Lib.Configuration;
 using UPScom.Lib.Models.Bases;
@@ -100,13 +103,22 @@ public class ServerTests
         Assert.Equal(("UPSCom", 25, "%"), (email.SenderName.Value, email.SmtpPort.Value, email.MailOnBatteryLow.Unit));
 
         email.SmtpServer.Value = "mail.example.org";
+        email.SmtpUserPassword.Value = "secret";
         email.MailOnConnectionFail.Value = true;
         await hub.SendAsync("EmailSettingsChanged", email);
         await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.MailOnUsbFail, "the setting in the config file");
-        Assert.Equal("mail.example.org", UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPServer);
+        Assert.Equal(("mail.example.org", "secret"), (UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPServer,
+            UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPUserPassword));
 
         received.Clear();
         await AskUntilAsync(hub, "SendEmailSettings", () => received.Any(e => e.SmtpServer.Value == "mail.example.org"), "the reloaded settings in the controller");
+        // the password is not sent to the pages, and a page that sends none back keeps it
+        email = received.First(e => e.SmtpServer.Value == "mail.example.org");
+        Assert.Equal("", email.SmtpUserPassword.Value);
+        email.SmtpPort.Value = 587;
+        await hub.SendAsync("EmailSettingsChanged", email);
+        await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPPort == 587, "the second change in the config file");
+        Assert.Equal("secret", UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPUserPassword);
     }
 
     [Fact]
@@ -130,6 +142,19 @@ public class ServerTests
 
         received.Clear();
         await AskUntilAsync(hub, "SendShutdownSettings", () => received.Any(s => s.ShutdownByTime.Value == 3723), "the reloaded settings in the controller");
+
+        // a page on another computer changes the settings but not the program, and is shown the program kept
+        string otherAddress = NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(i => i.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).ToString();
+        var remoteReceived = new ConcurrentQueue<ShutdownOs>();
+        await using HubConnection remoteHub = await server.ConnectAsync(ServerProcess.BroadcastSettingsHubPath, h => h.On<ShutdownOs>("ReceiveAllShutdownSettings", remoteReceived.Enqueue), otherAddress);
+        shutdown.ShutdownBySOC.Value = 33;
+        shutdown.RunProgram.Value.ProgramName = "/usr/bin/logger";
+        await remoteHub.SendAsync("ShutdownSettingsChanged", shutdown);
+        await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.ShutdownSettings.ShutdownBySOC.Value == 33, "the remote change in the config file");
+        Assert.Equal("/bin/true", UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.ShutdownSettings.StartAppBeforeShutdown.Value.ProgramName);
+        await Wait.For(() => remoteReceived.Any(s => s.RunProgram.Value.ProgramName == "/bin/true"), "the kept program on the remote page");
     }
 
     [Fact]
@@ -187,6 +212,17 @@ public class ServerTests
         await hub.InvokeAsync("UpsSettingsChanged", bySoc);
         await Wait.For(() => other.Any(p => p.OsShutdownBySoc.Value.Value == 45 && p.OsShutdownBySoc.Value.IsEnabled), "the written parameter at all clients");
         await Wait.For(() => broadcast.Any(b => b.Parameters.OsShutdownBySoc.Value.Value == 45 && b.Controller.IsDeviceConnected), "the change pushed on the broadcast hub");
+
+        // disabling one OS shutdown keeps the other parameters
+        other.Clear();
+        await hub.InvokeAsync("DisableShutdownByTime");
+        await Wait.For(() => other.Any(p => !p.OsShutdownByTimer.Value.IsEnabled), "the timer shutdown disabled");
+        Assert.True(other.Last().OsShutdownBySoc.Value.IsEnabled);
+        Assert.Equal(45, other.Last().OsShutdownBySoc.Value.Value);
+        other.Clear();
+        await hub.InvokeAsync("DisableShutdownBySoc");
+        await Wait.For(() => other.Any(p => !p.OsShutdownBySoc.Value.IsEnabled), "the SOC shutdown disabled");
+        Assert.Equal(45, other.Last().OsShutdownBySoc.Value.Value);
 
         other.Clear();
         await hub.InvokeAsync("UpsSettingsReset");

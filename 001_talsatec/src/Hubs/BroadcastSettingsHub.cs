@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.SignalR;
 using System;
+using System.Net;
 using System.Threading.Tasks;
 using UPScom.Lib.Controllers.Ups;
 using UPScom.Lib.Helpers;
@@ -38,8 +39,13 @@ public class BroadcastSettingsHub : Hub<IBroadcastSettings>
 
 	public async Task ShutdownSettingsChanged(ShutdownOs obj)
 	{
-		await _upsCtrl.GetInstance().Hub_SaveShutdownConfig(obj);
-		await Clients.Others.ReceiveAllShutdownSettings(obj);
+		var ctrl = _upsCtrl.GetInstance();
+		// The program runs with the server's rights before the shutdown: only a page on this computer may set it
+		bool isLocal = IPAddress.IsLoopback(Context.GetHttpContext()!.Connection.RemoteIpAddress!);
+		if (!isLocal)
+			obj.RunProgram = ctrl.Shutdown.RunProgram;
+		await ctrl.Hub_SaveShutdownConfig(obj);
+		await (isLocal ? Clients.Others : Clients.All).ReceiveAllShutdownSettings(obj);
 	}
 
 	public async Task SendEmailSettings()
@@ -49,7 +55,10 @@ public class BroadcastSettingsHub : Hub<IBroadcastSettings>
 
 	public async Task EmailSettingsChanged(MimeSmtpEmail obj)
 	{
-		await _upsCtrl.GetInstance().Hub_SaveEmailConfig(obj);
+		var ctrl = _upsCtrl.GetInstance();
+		if (string.IsNullOrEmpty(obj.SmtpUserPassword.Value))
+			obj.SmtpUserPassword.Value = ctrl.Email.SmtpUserPassword.Value; // the pages are not sent the password (Program.cs): keep the saved one
+		await ctrl.Hub_SaveEmailConfig(obj);
 		await Clients.Others.ReceiveAllEmailSettings(obj);
 	}
 

@@ -63,7 +63,8 @@ public class UpsSettingsHub : Hub<IUpsSettingsHub>
 	public async Task DisableShutdownByTime()
 	{
 		var ctrl = (UpsController)_upsCtrl;
-		await ctrl.Hub_ResetParameter();
+		ctrl.UpsDevice.Parameter.OsShutdownByTimer.Value.IsEnabled = false;
+		await ctrl.Hub_SaveParameter(ctrl.UpsDevice.Parameter.OsShutdownByTimer);
 		await Task.Delay(250);
 		await ctrl.SendDataToDevice(ctrl.UpsDevice.GetCommandParameter());
 		await Task.Delay(250);
@@ -73,7 +74,8 @@ public class UpsSettingsHub : Hub<IUpsSettingsHub>
 	public async Task DisableShutdownBySoc()
 	{
 		var ctrl = (UpsController)_upsCtrl;
-		await ctrl.Hub_ResetParameter();
+		ctrl.UpsDevice.Parameter.OsShutdownBySoc.Value.IsEnabled = false;
+		await ctrl.Hub_SaveParameter(ctrl.UpsDevice.Parameter.OsShutdownBySoc);
 		await Task.Delay(250);
 		await ctrl.SendDataToDevice(ctrl.UpsDevice.GetCommandParameter());
 		await Task.Delay(250);

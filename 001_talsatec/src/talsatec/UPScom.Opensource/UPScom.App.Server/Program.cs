@@ -1,7 +1,9 @@
+using System.Text.Json.Serialization.Metadata;
 using UPScom.App.Server.Hubs;
 using UPScom.App.Server.Services;
 using UPScom.Lib.Configuration;
 using UPScom.Lib.Controllers.Ups;
+using UPScom.Lib.Models.Email;
 
 UPScomConfig.ConfigFilename = Path.Combine(AppContext.BaseDirectory, "UPScomConfig.json");
 UPScomConfig.CheckConfigAndCreate<AppConfigRoot>(UPScomConfig.ConfigFilename);
@@ -12,7 +14,18 @@ builder.WebHost.UseUrls($"http://*:{builder.Configuration.Get<AppConfigRoot>()!.
 builder.WebHost.UseStaticWebAssets();
 
 builder.Services.AddRazorPages();
-builder.Services.AddSignalR();
+// The SMTP password goes from the pages to the server, never back to a page
+builder.Services.AddSignalR().AddJsonProtocol(options => options.PayloadSerializerOptions.TypeInfoResolver = new DefaultJsonTypeInfoResolver
+{
+	Modifiers =
+	{
+		type =>
+		{
+			if (type.Type == typeof(MimeSmtpEmail))
+				type.Properties.First(p => p.Name.Equals(nameof(MimeSmtpEmail.SmtpUserPassword), StringComparison.OrdinalIgnoreCase)).ShouldSerialize = (_, _) => false;
+		}
+	}
+});
 builder.Services.AddSingleton<IUpsController>(sp => new UpsController(sp.GetRequiredService<ILoggerFactory>(), builder.Configuration));
 builder.Services.AddSingleton<IDashboardUpdateService, DashboardUpdateService>();
 builder.Services.AddSingleton<IUpsSettingsUpdateService, UpsSettingsUpdateService>();
