@@ -196,6 +196,7 @@ public class ServerTests
         using var standIn = new UpsStandIn();
         using var server = new ServerProcess(c => c.DeviceSettings.DevicePort = standIn.Port);
         await WaitForDeviceAsync(server);
+        await Task.Delay(1000); // the parameters are answered after the device info: a hub connected before them would get none
 
         var broadcast = new ConcurrentQueue<(ParameterVieModel Parameters, UpsComConrollerViewModel Controller)>();
         await using HubConnection broadcastHub = await server.ConnectAsync(ServerProcess.BroadcastSettingsHubPath,
