@@ -107,8 +107,8 @@ public class ServerTests
         email.MailOnConnectionFail.Value = true;
         await hub.SendAsync("EmailSettingsChanged", email);
         await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.MailOnUsbFail, "the setting in the config file");
-        Assert.Equal(("mail.example.org", "secret"), (UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPServer,
-            UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPUserPassword));
+        EmailSettings saved = UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings;
+        Assert.Equal(("mail.example.org", "secret"), (saved.SMTPServer, saved.SMTPUserPassword));
 
         received.Clear();
         await AskUntilAsync(hub, "SendEmailSettings", () => received.Any(e => e.SmtpServer.Value == "mail.example.org"), "the reloaded settings in the controller");
