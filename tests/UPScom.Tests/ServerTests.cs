@@ -29,7 +29,8 @@ public class ServerTests
     private static async Task WaitForDeviceAsync(ServerProcess server)
     {
         DateTime end = DateTime.Now.AddSeconds(30);
-        while ((await ReceiveAllValuesAsync(server)).Device.Manufacturer.Value != "Mirotec Elektronik GmbH")
+        AllValues values;
+        while (!(values = await ReceiveAllValuesAsync(server)).Controller.IsDeviceConnected || values.Device.Manufacturer.Value != "Mirotec Elektronik GmbH")
         {
             Assert.True(DateTime.Now < end, "the device connected");
             await Task.Delay(500);
@@ -196,7 +197,6 @@ public class ServerTests
         using var standIn = new UpsStandIn();
         using var server = new ServerProcess(c => c.DeviceSettings.DevicePort = standIn.Port);
         await WaitForDeviceAsync(server);
-        await Task.Delay(1000); // the parameters are answered after the device info: a hub connected before them would get none
 
         var broadcast = new ConcurrentQueue<(ParameterVieModel Parameters, UpsComConrollerViewModel Controller)>();
         await using HubConnection broadcastHub = await server.ConnectAsync(ServerProcess.BroadcastSettingsHubPath,
@@ -205,9 +205,12 @@ public class ServerTests
         var other = new ConcurrentQueue<ParameterVieModel>();
         await using HubConnection hub = await server.ConnectAsync(ServerProcess.UpsSettingsHubPath, h => h.On<ParameterVieModel>("ReceiveAllParamaters", first.Enqueue));
         await using HubConnection otherHub = await server.ConnectAsync(ServerProcess.UpsSettingsHubPath, h => h.On<ParameterVieModel>("ReceiveAllParamaters", other.Enqueue));
-        await Wait.For(() => first.Any(p => p.OsShutdownBySoc.Value.StdVal == 20), "the parameters on connect");
+        // parameters read after a page connected reach it as a change on the broadcast hub
+        ParameterVieModel? Known() => first.Concat(broadcast.Select(b => b.Parameters)).FirstOrDefault(p => p.OsShutdownBySoc.Value.StdVal == 20);
+        await Wait.For(() => Known() != null, "the parameters on connect or on their change");
 
-        UpsValue<UpsParameter> bySoc = first.First().OsShutdownBySoc;
+        UpsValue<UpsParameter> bySoc = Known()!.OsShutdownBySoc;
+        broadcast.Clear(); // bySoc may be one of them, and is changed below
         bySoc.Value.IsEnabled = true;
         bySoc.Value.Value = 45;
         await hub.InvokeAsync("UpsSettingsChanged", bySoc);
@@ -242,7 +245,6 @@ public class ServerTests
         await Wait.For(() => !ReceiveAllValuesAsync(server).Result.Controller.IsDeviceConnected, "the connection lost on the new port", 30);
         standIn.Send("unmute");
         await WaitForDeviceAsync(server);
-        Assert.Single(server.Output, line => line == "Peripheral connection to the device established.");
 
         server.EditConfig(c =>
         {
@@ -253,6 +255,8 @@ public class ServerTests
         await Wait.For(() => server.Output.Contains("Email Settings in configuration file has changed."), "the e-mail settings reloaded");
         await Wait.For(() => server.Output.Contains("Shutdown Settings in configuration file has changed."), "the shutdown settings reloaded");
         await Wait.For(() => server.Output.Contains("Broadcast notifications setting changed from True to False"), "the broadcast setting reloaded");
+        // the server's output of the reconnection came before that of the reloads
+        Assert.Single(server.Output, line => line == "Peripheral connection to the device established.");
         Assert.False(server.HasExited);
     }
 

@@ -100,8 +100,9 @@ public class UpsControllerTests
         {
             await Wait.For(() => controller.Controller.IsDeviceConnected && controller.UpsDevice?.DeviceInfo.DeviceModel.Value == "UPSI-2406DP2", "the device connected");
             standIn.Send("mute");
-            await Wait.For(() => !controller.Controller.IsDeviceConnected, "the connection lost", 30);
-            Assert.Contains("Peripheral connection to the device lost!", log.Messages);
+            // logged after the broadcast script has run, so it is waited for, not only the state
+            await Wait.For(() => log.Messages.Contains("Peripheral connection to the device lost!"), "the connection lost", 30);
+            Assert.False(controller.Controller.IsDeviceConnected);
 
             standIn.Send("unmute");
             await Wait.For(() => controller.Controller.IsDeviceConnected && controller.UpsDevice?.DeviceInfo.Manufacturer.Value == "Mirotec Elektronik GmbH", "the connection regained", 30);
