@@ -43,6 +43,7 @@ public class LibraryTests
         var root = new AppConfigRoot();
         root.ServerSettings.TCPPort = "70000";
         root.ShutdownSettings.ShutdownByTime.Value = 0;
+        root.EmailSettings.MailOnBatteryLow.Value = 101;
         string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "UPScomConfig.json");
         UPScomConfig.WriteObjectToJsonFile(root, file);
         IConfiguration config = new ConfigurationBuilder().AddJsonFile(file).Build();
@@ -51,6 +52,7 @@ public class LibraryTests
         var error = Assert.Throws<AggregateException>(() => provider.GetRequiredService<IStartupValidator>().Validate());
         Assert.Contains(error.InnerExceptions, e => e.Message.Contains("TCP Port must be between 1 and 65535"));
         Assert.Contains(error.InnerExceptions, e => e.Message.Contains("Shutdown time must be between 1 and 3600 seconds"));
+        Assert.Contains(error.InnerExceptions, e => e.Message.Contains("Battery level must be between 0 and 100"));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -27,9 +28,10 @@ namespace UPScom.Lib.Configuration
                 .ValidateDataAnnotations()
                 .ValidateOnStart();
 
-            // E-mail without data annotation validation: its required addresses would refuse a configuration with e-mail unused
+            // E-mail: only the battery level is validated; its required addresses would refuse a configuration with e-mail unused
             services.AddOptions<EmailSettingsOptions>()
                 .Bind(configuration.GetSection(EmailSettingsOptions.SectionName))
+                .Validate(o => Validator.TryValidateObject(o.MailOnBatteryLow, new ValidationContext(o.MailOnBatteryLow), null, true), "Battery level must be between 0 and 100")
                 .ValidateOnStart();
 
             services.AddOptions<ShutdownSettingsOptions>()
