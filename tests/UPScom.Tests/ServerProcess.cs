@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using UPScom.Lib.Configuration;
 
@@ -85,11 +86,29 @@ internal sealed class ServerProcess : IDisposable
     }
 
     /// <summary>
+    /// The config file as saved; read again while the server is still writing it.
+    /// </summary>
+    public AppConfigRoot ReadConfig()
+    {
+        for (int tries = 1; ; tries++)
+        {
+            try
+            {
+                return UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(ConfigFile)!;
+            }
+            catch (JsonException) when (tries < 50)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    /// <summary>
     /// Changes the config file as a user editing it would.
     /// </summary>
     public void EditConfig(Action<AppConfigRoot> edit)
     {
-        AppConfigRoot root = UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(ConfigFile)!;
+        AppConfigRoot root = ReadConfig();
         edit(root);
         Assert.False(root.ShutdownSettings.ForceShutdown, "never power this machine off");
         UPScomConfig.WriteObjectToJsonFile(root, ConfigFile);

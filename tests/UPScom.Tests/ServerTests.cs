@@ -55,7 +55,7 @@ public class ServerTests
     public async Task FirstStartWritesTheConfigAndServesTheClient()
     {
         using var server = new ServerProcess(null);
-        AppConfigRoot config = UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!;
+        AppConfigRoot config = server.ReadConfig();
         Assert.Equal("8888", config.ServerSettings.TCPPort);
         Assert.Equal("Auto", config.DeviceSettings.DevicePort);
 
@@ -107,8 +107,8 @@ public class ServerTests
         email.SmtpUserPassword.Value = "secret";
         email.MailOnConnectionFail.Value = true;
         await hub.SendAsync("EmailSettingsChanged", email);
-        await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.MailOnUsbFail, "the setting in the config file");
-        EmailSettings saved = UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings;
+        await Wait.For(() => server.ReadConfig().EmailSettings.MailOnUsbFail, "the setting in the config file");
+        EmailSettings saved = server.ReadConfig().EmailSettings;
         Assert.Equal(("mail.example.org", "secret"), (saved.SMTPServer, saved.SMTPUserPassword));
 
         received.Clear();
@@ -118,8 +118,8 @@ public class ServerTests
         Assert.Equal("", email.SmtpUserPassword.Value);
         email.SmtpPort.Value = 587;
         await hub.SendAsync("EmailSettingsChanged", email);
-        await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPPort == 587, "the second change in the config file");
-        Assert.Equal("secret", UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.EmailSettings.SMTPUserPassword);
+        await Wait.For(() => server.ReadConfig().EmailSettings.SMTPPort == 587, "the second change in the config file");
+        Assert.Equal("secret", server.ReadConfig().EmailSettings.SMTPUserPassword);
     }
 
     [Fact]
@@ -137,8 +137,8 @@ public class ServerTests
         shutdown.ShutdownByTime.Value = 3723;
         shutdown.RunProgram.Value.ProgramName = "/bin/true";
         await hub.SendAsync("ShutdownSettingsChanged", shutdown);
-        await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.ShutdownSettings.ShutdownByTime.Value == 3723, "the setting in the config file");
-        ShutdownSettings saved = UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.ShutdownSettings;
+        await Wait.For(() => server.ReadConfig().ShutdownSettings.ShutdownByTime.Value == 3723, "the setting in the config file");
+        ShutdownSettings saved = server.ReadConfig().ShutdownSettings;
         Assert.Equal((true, "/bin/true"), (saved.ShutdownByTime.Enabled, saved.StartAppBeforeShutdown.Value.ProgramName));
 
         received.Clear();
@@ -153,8 +153,8 @@ public class ServerTests
         shutdown.ShutdownBySOC.Value = 33;
         shutdown.RunProgram.Value.ProgramName = "/usr/bin/logger";
         await remoteHub.SendAsync("ShutdownSettingsChanged", shutdown);
-        await Wait.For(() => UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.ShutdownSettings.ShutdownBySOC.Value == 33, "the remote change in the config file");
-        Assert.Equal("/bin/true", UPScomConfig.ReadObjectFromJsonFile<AppConfigRoot>(server.ConfigFile)!.ShutdownSettings.StartAppBeforeShutdown.Value.ProgramName);
+        await Wait.For(() => server.ReadConfig().ShutdownSettings.ShutdownBySOC.Value == 33, "the remote change in the config file");
+        Assert.Equal("/bin/true", server.ReadConfig().ShutdownSettings.StartAppBeforeShutdown.Value.ProgramName);
         await Wait.For(() => remoteReceived.Any(s => s.RunProgram.Value.ProgramName == "/bin/true"), "the kept program on the remote page");
     }
 
