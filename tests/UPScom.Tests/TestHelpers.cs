@@ -58,7 +58,7 @@ internal static class Paths
 
     public static string StandIn => Path.Combine(Repository, "stubs", "UpsDevice", "bin", Configuration, "net10.0", "UpsDevice.dll");
 
-    public static string ServerBin => Path.Combine(Repository, "001_talsatec", "src", "talsatec", "UPScom.Opensource", "UPScom.App.Server", "bin", Configuration, "net10.0");
+    public static string ServerBin => Path.Combine(Repository, "src", "UPScom.App.Server", "bin", Configuration, "net10.0");
 }
 
 /// <summary>
