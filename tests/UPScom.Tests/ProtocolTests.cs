@@ -71,8 +71,8 @@ public class ProtocolTests
     public void ParameterSetOfAnotherSizeIsRefused()
     {
         var parameter = new UpsParameter();
-        Assert.Throws<ArgumentException>(() => parameter.SetParamterFields(new byte[11]));
-        Assert.Throws<ArgumentException>(() => parameter.SetParamterFields(new byte[8]));
+        Assert.Throws<ArgumentException>(() => parameter.SetParameterFields(new byte[11]));
+        Assert.Throws<ArgumentException>(() => parameter.SetParameterFields(new byte[8]));
     }
 
     [Fact]

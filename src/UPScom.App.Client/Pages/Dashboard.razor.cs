@@ -31,7 +31,7 @@ namespace UPScom.App.Client.Pages
         private InputOutputViewModel? UpsInput;
         private InputOutputViewModel? UpsOutput;
         private BatteryViewModel? Battery;
-        private UpsComConrollerViewModel upsComConroller;
+        private UpsComConrollerViewModel upsComController;
 
         #endregion
 
@@ -58,7 +58,7 @@ namespace UPScom.App.Client.Pages
                 UpsInput = input;
                 UpsOutput = output;
                 Battery = battery;
-                upsComConroller = upscomCtrl;
+                upsComController = upscomCtrl;
 
                 StateHasChanged();
             });
@@ -110,7 +110,7 @@ namespace UPScom.App.Client.Pages
 
                 if (updateData.Controller != null)
                 {
-                    upsComConroller = updateData.Controller;
+                    upsComController = updateData.Controller;
                     stateChanged = true;
                 }
 

@@ -4,8 +4,8 @@ namespace UPScom.Lib.Configuration
     {
         public ServerSettings ServerSettings
         {
-            get { return _serverSetings; }
-            set { _serverSetings = value; }
+            get { return _serverSettings; }
+            set { _serverSettings = value; }
         }
 
         public DeviceSettings DeviceSettings
@@ -26,7 +26,7 @@ namespace UPScom.Lib.Configuration
             set { _emailSettings = value; }
         }
 
-        private ServerSettings _serverSetings = new ServerSettings();
+        private ServerSettings _serverSettings = new ServerSettings();
         private DeviceSettings _deviceSettings = new DeviceSettings();
         private ShutdownSettings _shutdownSettings = new ShutdownSettings();
         private EmailSettings _emailSettings = new EmailSettings();

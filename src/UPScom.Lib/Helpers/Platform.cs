@@ -59,7 +59,7 @@ public static class Platform
 
     public static OperatingSystem GetOSVersion() => Environment.OSVersion;
 
-    public static Architecture GetOsArchitectur() => RuntimeInformation.OSArchitecture;
+    public static Architecture GetOsArchitecture() => RuntimeInformation.OSArchitecture;
     
     public static String GetOsDescription() 
     {            

@@ -49,8 +49,8 @@ public class UpsController : IUpsController
 	private bool isShutdownCounterStarted = false;
 	private bool isInitPropertyChanged = false;
 	private bool isShutdownStarted = false;
-	private bool isLowEmailSend = false;
-	private bool isChargedEmailSend = false;
+	private bool isLowEmailSent = false;
+	private bool isChargedEmailSent = false;
 	private bool isShutdownBySocStarted = false;
 	#endregion
 	#region Constructors
@@ -200,7 +200,7 @@ public class UpsController : IUpsController
 	{
 		return this;
 	}
-	public void StartDeviceQuery(double intervall = 1000)
+	public void StartDeviceQuery(double interval = 1000)
 	{
 		cTokenSource?.Dispose();
 		cTokenSource = new CancellationTokenSource();
@@ -212,7 +212,7 @@ public class UpsController : IUpsController
 		timerConnectionWatchdog.Start();
 
 		// Init timerDeviceDataQuery
-		timerDeviceDataQuery.Interval = intervall;
+		timerDeviceDataQuery.Interval = interval;
 		timerDeviceDataQuery.AutoReset = true;
 		timerDeviceDataQuery.Elapsed += TimerDeviceDataQuery_Elapsed;
 
@@ -240,7 +240,7 @@ public class UpsController : IUpsController
 		// Start timerDeviceDataQuery
 		timerDeviceDataQuery.Start();
 	}
-	public void StopDeviceQuery(double intervall = 1000)
+	public void StopDeviceQuery(double interval = 1000)
 	{
 		_logger.LogInformation("Stop command query on device...");
 		cTokenSource?.Cancel();
@@ -416,7 +416,7 @@ public class UpsController : IUpsController
 		if (UpsDevice == null)
 			throw new NullReferenceException("UpsDeviceClass cannot be null!");
 
-		portManager.BaudRate = UpsDevice.deviceClassInfo.Baudrate;
+		portManager.BaudRate = UpsDevice.DeviceClassInfo.Baudrate;
 		portManager.PortName = foundDevice.DevicePort;
 		portManager.Open();
 	}
@@ -437,9 +437,9 @@ public class UpsController : IUpsController
 
 			if (comport.Equals("AUTO", StringComparison.InvariantCultureIgnoreCase) || string.IsNullOrWhiteSpace(comport))
 			{
-				if (!string.IsNullOrWhiteSpace(UpsDevice.deviceClassInfo.USB_PID) && !string.IsNullOrWhiteSpace(UpsDevice.deviceClassInfo.USB_VID))
+				if (!string.IsNullOrWhiteSpace(UpsDevice.DeviceClassInfo.USB_PID) && !string.IsNullOrWhiteSpace(UpsDevice.DeviceClassInfo.USB_VID))
 				{
-					comPortArray[0] = SerialPortManager.GetValidComportByVidPid(UpsDevice.deviceClassInfo.USB_VID!, UpsDevice.deviceClassInfo.USB_PID!);
+					comPortArray[0] = SerialPortManager.GetValidComportByVidPid(UpsDevice.DeviceClassInfo.USB_VID!, UpsDevice.DeviceClassInfo.USB_PID!);
 				}
 				if (string.IsNullOrWhiteSpace(comPortArray[0]))
 				{
@@ -454,9 +454,9 @@ public class UpsController : IUpsController
 				string? devName = await queryDeviceNameFromDeviceAsync(port);
 				if (run != searchDeviceRun)
 					return false; // stopped meanwhile
-				foreach (string name1 in UpsDevice.deviceClassInfo.RegisteredDeviceName)
+				foreach (string registeredName in UpsDevice.DeviceClassInfo.RegisteredDeviceName)
 				{
-					if (devName != null && devName.Equals(name1, StringComparison.InvariantCultureIgnoreCase))
+					if (devName != null && devName.Equals(registeredName, StringComparison.InvariantCultureIgnoreCase))
 					{
 						foundDevice.DevicePort = port;
 						foundDevice.DeviceName = UpsDevice.DeviceInfo.DeviceModel.Value;
@@ -486,9 +486,9 @@ public class UpsController : IUpsController
 				portManager.Close();
 				await Task.Delay(500);
 			}
-			portManager.BaudRate = UpsDevice.deviceClassInfo.Baudrate;
+			portManager.BaudRate = UpsDevice.DeviceClassInfo.Baudrate;
 			portManager.serialPort.ReadTimeout = 1000;
-			portManager.serialPort.NewLine = getEndOfLineSign(UpsDevice.deviceClassInfo.ParserType);
+			portManager.serialPort.NewLine = getEndOfLineSign(UpsDevice.DeviceClassInfo.ParserType);
 			portManager.serialPort.PortName = port;
 			portManager.Open();
 
@@ -496,7 +496,7 @@ public class UpsController : IUpsController
 			{
 				portManager.WriteBytes(UpsDevice.Get_CmdDeviceName().Span);
 				string read_line = portManager.serialPort.ReadLine();
-				if (UpsDevice.deviceClassInfo.ParserType == ParserType.BINARY_GEN2)
+				if (UpsDevice.DeviceClassInfo.ParserType == ParserType.BINARY_GEN2)
 					read_line += '\x04';
 				byte[] msgBytes = System.Text.Encoding.UTF8.GetBytes(read_line);
 				UpsDevice.Parse(msgBytes);
@@ -1099,11 +1099,11 @@ public class UpsController : IUpsController
 		{
 			if (Email.MailOnBatteryLow.IsEnabled && UpsDevice.Battery.Soc.Value <= Email.MailOnBatteryLow.Value)
 			{
-				if (!isLowEmailSend)
+				if (!isLowEmailSent)
 				{
 					SendBatteryLowEmail();
-					isLowEmailSend = true;
-					isChargedEmailSend = false;
+					isLowEmailSent = true;
+					isChargedEmailSent = false;
 				}
 			}
 			if (Shutdown.ShutdownBySOC.IsEnabled && UpsDevice.Battery.Soc.Value <= Shutdown.ShutdownBySOC.Value && !isShutdownBySocStarted)
@@ -1127,11 +1127,11 @@ public class UpsController : IUpsController
 		{
 			if (Email.MailOnBatteryLow.IsEnabled && UpsDevice.Battery.Soc.Value >= Email.MailOnBatteryLow.Value)
 			{
-				if (!isChargedEmailSend)
+				if (!isChargedEmailSent)
 				{
 					SendBatteryChargedEmail();
-					isChargedEmailSend = true;
-					isLowEmailSend = false;
+					isChargedEmailSent = true;
+					isLowEmailSent = false;
 				}
 			}
 		}

@@ -21,13 +21,13 @@ namespace UPScom.Lib.Helpers.Windows;
 			_logger = logger ?? NullLogger.Instance;
 		}
 
-		public static bool ExitWindows(ExitWindows exitWindows, ShutdownReason reason, bool ajustToken) {
+		public static bool ExitWindows(ExitWindows exitWindows, ShutdownReason reason, bool adjustToken) {
 			try
 			{
 				_logger.LogInformation("Initiating Windows shutdown. Type: {ExitType}, Reason: {Reason}, AdjustToken: {AdjustToken}", 
-					exitWindows, reason, ajustToken);
+					exitWindows, reason, adjustToken);
 
-				if (ajustToken)
+				if (adjustToken)
 				{
 					if (!TokenAdjuster.EnablePrivilege("SeShutdownPrivilege", true))
 					{

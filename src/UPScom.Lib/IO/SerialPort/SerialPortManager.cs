@@ -19,7 +19,7 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
 {
     private readonly ILogger _logger;
     private bool disposedValue;
-    private bool _saverIsOpen;
+    private bool _savedIsOpen;
     public readonly System.IO.Ports.SerialPort serialPort = new ();
     public int BaudRate
     {
@@ -116,7 +116,7 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
     {
         try
         {
-            var _temp_opend = IsOpen;
+            var wasOpen = IsOpen;
             if (_logger.IsEnabled(LogLevel.Debug))
             {
                 _logger.LogInformation($"Try to open port '{serialPort.PortName}'.");
@@ -128,10 +128,10 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
                 serialPort.Open();
             }
 
-            if (_temp_opend != IsOpen)
+            if (wasOpen != IsOpen)
             {
                 OnConnectionStatusChanged(new OnConnectionChangedArgs(IsOpen));
-                _saverIsOpen = true;
+                _savedIsOpen = true;
             }
         }
         catch (Exception ex)
@@ -157,16 +157,16 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
     {
         try
         {
-            var _temp_opend = IsOpen;
+            var wasOpen = IsOpen;
             if (IsOpen)
             {
                 _logger.LogDebug($"{MethodBase.GetCurrentMethod()!.Name} Try to close port '{serialPort.PortName}'.");
                 serialPort.Close();
             }
-            if (_temp_opend != IsOpen)
+            if (wasOpen != IsOpen)
             {
                 OnConnectionStatusChanged(new OnConnectionChangedArgs(IsOpen));
-                _saverIsOpen = false;
+                _savedIsOpen = false;
             }
 
         }
@@ -539,10 +539,10 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
     {
         _logger.LogDebug($"{MethodBase.GetCurrentMethod()!.Name}():Try to invoke IOErrorReceived Event-Handler");
         IOErrorReceived?.Invoke(this, e);
-        if (_saverIsOpen)
+        if (_savedIsOpen)
         {
             OnConnectionStatusChanged(new OnConnectionChangedArgs(IsOpen));
-            _saverIsOpen = false;
+            _savedIsOpen = false;
         }
 
     }

@@ -109,7 +109,7 @@ public class UpsParameter : NotifyPropertyChanged
     /// <summary>
     /// Initializes the parameter fields from a byte array.
     /// </summary>
-    public void SetParamterFields(ReadOnlySpan<byte> para)
+    public void SetParameterFields(ReadOnlySpan<byte> para)
     {
         try
         {

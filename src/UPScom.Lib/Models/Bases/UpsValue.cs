@@ -163,7 +163,7 @@ namespace UPScom.Lib.Models.Bases
                         ((UpsValue<Boolean>)valueObj).Value = BitConverter.ToBoolean(data);
                         break;
                     case "String":
-                        UpsValue<string> uptrans = (UpsValue<string>)valueObj;
+                        UpsValue<string> stringValue = (UpsValue<string>)valueObj;
                         string dataString = Encoding.UTF8.GetString(data);
 
                         //cut of trailing \0
@@ -171,16 +171,16 @@ namespace UPScom.Lib.Models.Bases
                         var index = dataString.IndexOf('\0');
                         if (index >= 0)
                         {
-                            uptrans.Value = dataString.Remove(index);
+                            stringValue.Value = dataString.Remove(index);
                         }
                         else
                         {
-                            uptrans.Value = dataString;
+                            stringValue.Value = dataString;
                         }
 
                         break;
                     case "UpsParameter":
-                        ((UpsValue<UpsParameter>)valueObj).Value.SetParamterFields(data);
+                        ((UpsValue<UpsParameter>)valueObj).Value.SetParameterFields(data);
                         break;
                     case "UpsStatusFlags":
                         ((UpsValue<UpsStatusFlags>)valueObj).Value.SetFlags(data);

@@ -31,7 +31,7 @@ public class StdUpsGen2 : UpsBase
 
     public StdUpsGen2()
     {
-        deviceClassInfo = new UpsDeviceClassInfo
+        DeviceClassInfo = new UpsDeviceClassInfo
         {
             Baudrate = 38400,
             ParserType = ParserType.BINARY_GEN2,

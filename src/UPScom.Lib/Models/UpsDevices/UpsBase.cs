@@ -17,7 +17,7 @@ namespace UPScom.Lib.Models.UpsDevices
         public virtual ParameterVieModel Parameter { get; set; }
 
         // Definitions(use function)
-        public UpsDeviceClassInfo deviceClassInfo { get; protected set; }
+        public UpsDeviceClassInfo DeviceClassInfo { get; protected set; }
         public object DataParser = new NotImplementedException();
 
         // Requests(The following methods return command sequences)

@@ -9,7 +9,7 @@ public class Upsi_1208_2406 : StdUpsGen2
 {
     public Upsi_1208_2406()
     {
-        deviceClassInfo.RegisteredDeviceName = ["UPSI-1208", "UPSI-1208D", "UPSI-2406", "UPSI-2406D", "UPSI-2412", "UPSI-2412D"];
+        DeviceClassInfo.RegisteredDeviceName = ["UPSI-1208", "UPSI-1208D", "UPSI-2406", "UPSI-2406D", "UPSI-2412", "UPSI-2412D"];
         LedErrorCode = Add(INDEX_GENERIC, 0x4B, new UpsValue<UpsiLedErrorCode>("LED Error Code", "", false, "State of the status LED"));
     }
 
