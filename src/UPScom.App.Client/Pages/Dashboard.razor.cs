@@ -130,7 +130,7 @@ namespace UPScom.App.Client.Pages
 
         #endregion
 
-        #region Per signal r
+        #region SignalR
         public async ValueTask DisposeAsync()
         {
             if (hubConnection != null)

@@ -87,7 +87,7 @@ namespace UPScom.App.Client.Pages
                 BuildSwitchRow(builder, 25, "Email When Connection Lost", Email.MailOnConnectionFail.Description, CaptionStyle,
                     Switch("mailConLoss", Email.MailOnConnectionFail.Value, value => Email.MailOnConnectionFail.Value = value));
 
-                var batteryLow = (UpsValue<byte>)Email.MailOnBatteryLow;
+                var batteryLow = Email.MailOnBatteryLow;
                 BuildSwitchRow(builder, 26, "Email When Battery Low", batteryLow.Description, CaptionStyle, lowBuilder =>
                 {
                     lowBuilder.OpenElement(0, "div");
@@ -102,7 +102,7 @@ namespace UPScom.App.Client.Pages
                     lowBuilder.AddAttribute(9, "id", "batLowVal");
                     lowBuilder.AddAttribute(10, "placeholder", "40");
                     AddBinding(lowBuilder, "value", batteryLow.Value,
-                        value => ((UpsValue<byte>)Email.MailOnBatteryLow).Value = value, CultureInfo.InvariantCulture);
+                        value => Email.MailOnBatteryLow.Value = value, CultureInfo.InvariantCulture);
                     lowBuilder.CloseElement();
                     lowBuilder.OpenElement(40, "label");
                     lowBuilder.AddAttribute(41, "class", "mx-2 col");
@@ -221,7 +221,7 @@ namespace UPScom.App.Client.Pages
 
         private async Task OnEmailSettingsChanged(ChangeEventArgs e)
         {
-            // Update ne email settings
+            // Send the new email settings
             await hubConnection.SendAsync("EmailSettingsChanged", Email);
         }
     }

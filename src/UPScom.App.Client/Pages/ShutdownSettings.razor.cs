@@ -335,12 +335,12 @@ public class ShutdownSettings : ComponentBase, IAsyncDisposable
     {
         get
         {
-            TimeSpan ts = TimeSpan.FromSeconds(((UpsValue<uint>)Shutdown.ShutdownByTime).Value);
+            TimeSpan ts = TimeSpan.FromSeconds(Shutdown.ShutdownByTime.Value);
             return DateTime.MinValue + ts;
         }
         set
         {
-            ((UpsValue<uint>)Shutdown.ShutdownByTime).Value = Convert.ToUInt32(value.TimeOfDay.TotalSeconds);
+            Shutdown.ShutdownByTime.Value = Convert.ToUInt32(value.TimeOfDay.TotalSeconds);
         }
     }
 

@@ -14,7 +14,6 @@ namespace UPScom.App.Client.Shared
         {
             builder.OpenElement(0, "span");
             builder.AddAttribute(1, "tooltip", Text);
-            builder.AddAttribute(2, "b-uw74k3jo9m");
             builder.AddContent(3, ChildContent);
             builder.CloseElement();
         }

@@ -42,7 +42,7 @@ namespace UPScom.App.Server.Services
             //
             _timerDashboardUpdate.Interval = 1000;
             _timerDashboardUpdate.AutoReset = true;
-            _timerDashboardUpdate.Elapsed += new ElapsedEventHandler(_timerDashboardUpdate_Elapsed);
+            _timerDashboardUpdate.Elapsed += _timerDashboardUpdate_Elapsed;
             _timerDashboardUpdate.Start();
             _logger.LogInformation("Dashboard Update Service started with 1000ms interval");
         }

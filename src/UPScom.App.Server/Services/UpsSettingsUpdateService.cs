@@ -37,7 +37,7 @@ namespace UPScom.App.Server.Services
 
             _timerSettingsUpdate.Interval = 2000; // 2 seconds
             _timerSettingsUpdate.AutoReset = true;
-            _timerSettingsUpdate.Elapsed += new ElapsedEventHandler(_timerSettingsUpdate_Elapsed);
+            _timerSettingsUpdate.Elapsed += _timerSettingsUpdate_Elapsed;
             _timerSettingsUpdate.Start();
             _logger.LogInformation("UPS Settings Update Service started with 2000ms interval");
         }

@@ -43,12 +43,12 @@ namespace UPScom.Lib.IO
 
 
         /// <summary>
-        /// Это событие, которое может вызвать ошибку с дополнительной информацией о нем.
+        /// Raised on an IO error, with the error and its time in IOErrorEventArgs.
         /// </summary>
         event EventHandler<IOErrorEventArgs> IOErrorReceived;
 
         /// <summary>
-        /// Это событие вызвано, когда port close or open. Дополнительная информация описана в OnConnectionChangedArgs.
+        /// Raised when the port is closed or opened; OnConnectionChangedArgs tells which.
         /// </summary>
         event EventHandler<OnConnectionChangedArgs> ConnectionChanged;
     }

@@ -59,7 +59,6 @@ public class UpsController : IUpsController
 		_loggerFactory = null;
 		_logger = NullLogger<UpsController>.Instance;
 		_config = null;
-		portManager = null;
 		appConfigRoot = null;
 
 		portManager = new SerialPortManager(null);
@@ -460,7 +459,7 @@ public class UpsController : IUpsController
 					{
 						foundDevice.DevicePort = port;
 						foundDevice.DeviceName = UpsDevice.DeviceInfo.DeviceModel.Value;
-						return true; ;
+						return true;
 					}
 				}
 			}

@@ -117,7 +117,7 @@ public class UpsParameter : NotifyPropertyChanged
             {
                 throw new ArgumentOutOfRangeException();
             }
-            var _ = para[0..1]; // 0..1   - DLE
+            // 0..1   - Parameter Id
             var minValSpan      = para[1..3]; // 1..3   - Min Value UInt16
             var maxValSpan      = para[3..5]; // 3..5   - Max Value UInt16
             var stdValSpan      = para[5..7]; // 5..7   - Std Value UInt16

@@ -104,12 +104,12 @@ namespace UPScom.Lib.Models.Bases
 
         public byte GetFlagsAsByte()
         {
-            return (byte)((byte)((byte)0b00000000 | Convert.ToInt32(IsCharging))
-                | (byte)(Convert.ToInt32(IsDischarging) << 1)
-                | (byte)(Convert.ToInt32(IsPowerPresent) << 2)
-                | (byte)(Convert.ToInt32(IsBatteryPresent) << 3)
-                | (byte)(Convert.ToInt32(IsShutdownReceived) << 4)
-                | (byte)(Convert.ToInt32(IsOvercurrent) << 5));
+            return (byte)(Convert.ToInt32(IsCharging)
+                | (Convert.ToInt32(IsDischarging) << 1)
+                | (Convert.ToInt32(IsPowerPresent) << 2)
+                | (Convert.ToInt32(IsBatteryPresent) << 3)
+                | (Convert.ToInt32(IsShutdownReceived) << 4)
+                | (Convert.ToInt32(IsOvercurrent) << 5));
             
         }
     }

@@ -150,7 +150,6 @@ namespace UPScom.Lib.Models.Bases
                     case "Int64":
                         ((UpsValue<Int64>)valueObj).Value = BitConverter.ToInt64(data);
                         break;
-                    case "Doubel":
                     case "Double":
                         ((UpsValue<Double>)valueObj).Value = BitConverter.ToDouble(data);
                         break;
@@ -192,9 +191,9 @@ namespace UPScom.Lib.Models.Bases
                         return;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
+                // data that does not fit the value leaves it as it was
             }
             
         }
@@ -219,7 +218,6 @@ namespace UPScom.Lib.Models.Bases
                     return (((UpsValue<UInt32>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "UInt64":
                     return (((UpsValue<UInt64>)valueObj).Value / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
-                case "Doubel":
                 case "Double":
                     return (((UpsValue<Double>)valueObj).Value / 1000).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 case "Int16":
