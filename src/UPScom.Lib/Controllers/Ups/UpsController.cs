@@ -289,19 +289,18 @@ public class UpsController : IUpsController
 	private async Task DataReceiveAsync(CancellationToken cancellationToken)
 	{
 		Thread.CurrentThread.Name = "DataReceive_Thread";
-		CancellationToken token = cancellationToken;
 		_logger.LogInformation("Start asyncronous read on port '" + portManager.PortName + "'");
 
 		Memory<byte> buffer = new byte[1024];
 		try
 		{
-			while (!token.IsCancellationRequested)
+			while (!cancellationToken.IsCancellationRequested)
 			{
 				// Port closed by user or device are disappeared
 				if (!Controller.IsDeviceConnected || !portManager.IsOpen || portManager.BaseStream == null)
 					break;
 
-				int bytesRead = await portManager.ReadBytesAsync(buffer, token);
+				int bytesRead = await portManager.ReadBytesAsync(buffer, cancellationToken);
 				if (bytesRead > 0)
 				{
 					timerConnectionWatchdog.Stop();

@@ -331,8 +331,7 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
             {
                 return -1;
             }
-            var c = await serialPort.BaseStream.ReadAsync(buffer, 0, count, cancellationToken);
-            return c;
+            return await serialPort.BaseStream.ReadAsync(buffer, 0, count, cancellationToken);
         }
         catch (Exception ex)
         {
