@@ -28,6 +28,9 @@ public class LibraryTests
         var services = new ServiceCollection().AddLogging(b => b.AddProvider(log)).AddUpsConfiguration(config);
         services.AddSingleton<ModernUpsController>();
         using var provider = services.BuildServiceProvider();
+        // a controller disposed before: the monitor, which the next one starts again, calls it no more
+        var disposedLog = new ListLoggerProvider();
+        ActivatorUtilities.CreateInstance<ModernUpsController>(provider, LoggerFactory.Create(b => b.AddProvider(disposedLog)).CreateLogger<ModernUpsController>()).Dispose();
         provider.GetRequiredService<ModernUpsController>();
 
         var changed = new AppConfigRoot();
@@ -35,6 +38,8 @@ public class LibraryTests
         UPScomConfig.WriteObjectToJsonFile(changed, file);
 
         await Wait.For(() => log.Messages.Any(m => m.StartsWith("Email settings changed")), "the e-mail change logged");
+        await Wait.For(() => log.Messages.Any(m => m.StartsWith("Configuration change detected")), "the change passed on by the monitor");
+        Assert.DoesNotContain(disposedLog.Messages, m => m.StartsWith("Configuration change detected"));
     }
 
     [Fact]
@@ -83,6 +88,40 @@ public class LibraryTests
         string wrapped = text.WordWrap(20);
         Assert.Contains(Environment.NewLine, wrapped);
         Assert.Equal(text, wrapped.Replace(Environment.NewLine, ""));
+    }
+
+    [Fact]
+    public void WrapCutsALongWordWithoutLosingACharacter()
+    {
+        Assert.Equal(new[] { "abcd", "efgh", "ij", "klm" }, Text.Wrap("abcdefghij klm", 4));
+    }
+
+    [Fact]
+    public void RoundingUpKeepsATimeOnTheBoundary()
+    {
+        var quarter = new DateTime(2026, 12, 12, 10, 15, 0);
+        Assert.Equal(quarter, Date_Time.RoundDateTime(quarter, 15, Date_Time.eRoundingDirection.up));
+        Assert.Equal(quarter, Date_Time.RoundDateTime(quarter.AddTicks(-1), 15, Date_Time.eRoundingDirection.up));
+    }
+
+    [Fact]
+    public async Task CancelledReadIsNoPortError()
+    {
+        using var standIn = new UpsStandIn();
+        using var port = new SerialPortManager(standIn.Port, 38400);
+        int errors = 0;
+        port.IOErrorReceived += (_, _) => errors++;
+        Assert.Equal(0, port.Open());
+
+        using var cancel = new CancellationTokenSource();
+        Task<int> read = port.ReadBytesAsync(new byte[64], 64, cancel.Token);
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => read);
+        using var cancelMemory = new CancellationTokenSource();
+        read = port.ReadBytesAsync(new Memory<byte>(new byte[64]), cancelMemory.Token);
+        cancelMemory.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => read);
+        Assert.Equal(0, errors);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using netDumbster.smtp;
 using UPScom.Lib.Configuration;
 
@@ -11,6 +13,30 @@ public class PowerEventTests
         config.EmailSettings.SMTPPort = smtp.Configuration.Port;
         config.EmailSettings.SenderAddress = "ups@example.org";
         config.EmailSettings.ReceiverAddress = "admin@example.org";
+    }
+
+    /// <summary>
+    /// Passes each connection on to the SMTP server only after a delay, as a mail server far away answers.
+    /// </summary>
+    private static TcpListener SlowRelayTo(SimpleSmtpServer smtp, TimeSpan delay)
+    {
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient client = await relay.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    await Task.Delay(delay);
+                    using TcpClient server = new("127.0.0.1", smtp.Configuration.Port);
+                    using (client)
+                        await Task.WhenAny(client.GetStream().CopyToAsync(server.GetStream()), server.GetStream().CopyToAsync(client.GetStream()));
+                });
+            }
+        });
+        return relay;
     }
 
     /// <summary>
@@ -52,12 +78,14 @@ public class PowerEventTests
     public async Task ShutdownByTimeSignalsTheUpsRunsTheProgramAndShutsDown()
     {
         using var smtp = SimpleSmtpServer.Start();
+        using TcpListener slowSmtp = SlowRelayTo(smtp, TimeSpan.FromSeconds(3));
         using var standIn = new UpsStandIn();
         string programOutput = Path.Combine(Path.GetTempPath(), "upscom-run-" + Guid.NewGuid().ToString("N"));
         using var server = new ServerProcess(c =>
         {
             c.DeviceSettings.DevicePort = standIn.Port;
             MailTo(c, smtp);
+            c.EmailSettings.SMTPPort = ((IPEndPoint)slowSmtp.LocalEndpoint).Port;
             c.EmailSettings.MailOnShutdown = true;
             c.ShutdownSettings.ShutdownByTime = new() { Enabled = true, Value = 3 };
             c.ShutdownSettings.StartAppBeforeShutdown = new()

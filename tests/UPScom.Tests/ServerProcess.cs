@@ -20,7 +20,7 @@ internal sealed class ServerProcess : IDisposable
 
     private readonly Process process;
 
-    public string Dir { get; } = Directory.CreateTempSubdirectory("upscom-").FullName;
+    public string Dir { get; } = Directory.CreateTempSubdirectory("upscom server ").FullName; // installed in a folder whose name has spaces
     public string ConfigFile => Path.Combine(Dir, "UPScomConfig.json");
     public string ShutdownMarker => Path.Combine(Dir, "shutdown-marker");
     public string MessagesFile => Path.Combine(Dir, "messages.txt");

@@ -255,8 +255,8 @@ public class ServerTests
         await Wait.For(() => server.Output.Contains("Email Settings in configuration file has changed."), "the e-mail settings reloaded");
         await Wait.For(() => server.Output.Contains("Shutdown Settings in configuration file has changed."), "the shutdown settings reloaded");
         await Wait.For(() => server.Output.Contains("Broadcast notifications setting changed from True to False"), "the broadcast setting reloaded");
-        // the server's output of the reconnection came before that of the reloads
-        Assert.Single(server.Output, line => line == "Peripheral connection to the device established.");
+        // the server's output of the reconnection came before that of the reloads; reported once after the loss
+        Assert.Single(server.Output.SkipWhile(line => line != "Peripheral connection to the device lost!"), line => line == "Peripheral connection to the device established.");
         Assert.False(server.HasExited);
     }
 

@@ -20,7 +20,7 @@ public class UpsControllerTests
         UPScomConfig.ConfigFilename = Path.Combine(Directory.CreateTempSubdirectory().FullName, "UPScomConfig.json");
         UPScomConfig.WriteObjectToJsonFile(root, UPScomConfig.ConfigFilename);
         IConfiguration config = new ConfigurationBuilder().AddJsonFile(UPScomConfig.ConfigFilename, optional: false, reloadOnChange: true).Build();
-        var controller = new UpsController(LoggerFactory.Create(b => b.AddProvider(log)), config);
+        var controller = new UpsController(LoggerFactory.Create(b => b.AddProvider(log).SetMinimumLevel(LogLevel.Debug)), config);
         controller.Start();
         return controller;
     }
@@ -40,6 +40,24 @@ public class UpsControllerTests
             standIn.Send("soc 42");
             await Wait.For(() => controller.UpsDevice.Battery.Soc.Value == 42, "the polled state of charge");
             Assert.True(controller.UpsDevice.UpsStatusFlags.Value.IsCharging);
+        }
+        finally
+        {
+            controller.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task ControllerWithoutDeviceReportsNoConnection()
+    {
+        var log = new ListLoggerProvider();
+        var controller = StartController("/tmp/no-such-ups", log);
+        try
+        {
+            // the search at start and the next one, each trying the two device classes
+            await Wait.For(() => log.Messages.Count(m => m.Contains("Port '/tmp/no-such-ups' is not present")) >= 4, "two searches");
+            Assert.False(controller.Controller.IsDeviceConnected);
+            Assert.DoesNotContain("Peripheral connection to the device lost!", log.Messages);
         }
         finally
         {
@@ -103,6 +121,8 @@ public class UpsControllerTests
             // logged after the broadcast script has run, so it is waited for, not only the state
             await Wait.For(() => log.Messages.Contains("Peripheral connection to the device lost!"), "the connection lost", 30);
             Assert.False(controller.Controller.IsDeviceConnected);
+            await Wait.For(() => log.Messages.Any(m => m.EndsWith("canceled.")), "the read ended");
+            Assert.DoesNotContain(log.Messages, m => m.StartsWith("Error in asyncronous read"));
 
             standIn.Send("unmute");
             await Wait.For(() => controller.Controller.IsDeviceConnected && controller.UpsDevice?.DeviceInfo.Manufacturer.Value == "Mirotec Elektronik GmbH", "the connection regained", 30);

@@ -12,7 +12,7 @@ namespace UPScom.Lib.Helpers;
 			switch (direction)
 			{
 				case eRoundingDirection.up:
-					TimeToAdd = dt.Subtract(DateTime.MinValue).Add(new TimeSpan(0, minutes, 0));
+					TimeToAdd = dt.Subtract(DateTime.MinValue).Add(new TimeSpan(0, minutes, 0)).Subtract(new TimeSpan(1)); // a tick less: a time on the boundary stays
 					break;
 
 				case eRoundingDirection.down:
@@ -24,6 +24,6 @@ namespace UPScom.Lib.Helpers;
 					break;
 			}
 
-			return DateTime.MinValue.Add(new TimeSpan(0, (int)TimeToAdd.TotalMinutes / minutes * minutes, 0));
+			return DateTime.MinValue.Add(new TimeSpan(0, (int)(TimeToAdd.Ticks / TimeSpan.TicksPerMinute) / minutes * minutes, 0));
 		}
 	}

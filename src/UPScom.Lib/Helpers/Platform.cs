@@ -173,7 +173,8 @@ public static class Platform
         {
             using var process = new Process();
             process.StartInfo.FileName = "bash";
-            process.StartInfo.Arguments = $"\"{scriptPath}\" \"{EscapeShellArgument(message)}\"";
+            process.StartInfo.ArgumentList.Add(scriptPath);
+            process.StartInfo.ArgumentList.Add(message);
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.RedirectStandardError = true;

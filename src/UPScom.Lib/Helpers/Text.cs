@@ -87,7 +87,7 @@ namespace UPScom.Lib.Helpers;
                 }
  
                 lines.Add(text.Substring(start, end - start));
-                start = end + 1;
+                start = end > start && text[end] != ' ' ? end : end + 1; // a word cut at the width goes on in the next line
             }
  
             if (start < text.Length) {

@@ -147,6 +147,7 @@ public class ModernUpsController : IUpsController
 
     public void Dispose()
     {
+        _configMonitor.ConfigurationChanged -= OnConfigurationChanged;
         _configMonitor?.Dispose();
         _emailOptionsChangeListener?.Dispose();
         _deviceOptionsChangeListener?.Dispose();

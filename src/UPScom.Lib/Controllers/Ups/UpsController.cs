@@ -150,7 +150,6 @@ public class UpsController : IUpsController
 		await SendStartupEmail();
 		if (run != searchDeviceRun)
 			return;
-		Controller.IsDeviceConnected = true;
 
 		Controller.PropertyChanged += Controller_PropertyChanged;
 	}
@@ -311,6 +310,10 @@ public class UpsController : IUpsController
 					timerConnectionWatchdog.Start();
 				}
 			}
+		}
+		catch (OperationCanceledException)
+		{
+			// canceled by a stop or the connection watchdog: no read error
 		}
 		catch (Exception ex)
 		{
@@ -1194,7 +1197,7 @@ public class UpsController : IUpsController
 		}
 
 		if (Email.MailOnShutdown.Value)
-			SendShutdownEmail();
+			await SendShutdownEmail();
 		await Task.Delay(1000);
 
 		portManager.IOErrorReceived -= PortManager_IOErrorReceived;

@@ -52,10 +52,10 @@ namespace UPScom.Lib.Helpers.Linux;
 		_logger.LogInformation("Initiating Linux shutdown via script: {ScriptPath}", str_path);
 
 		try 			{
-			var executer = new Process() {
+			using var executer = new Process() {
 				StartInfo = new ProcessStartInfo() {
 					FileName = "bash",
-					Arguments = str_path,
+					ArgumentList = { str_path },
 					UseShellExecute = false,
 					CreateNoWindow = true,
 					RedirectStandardError = true

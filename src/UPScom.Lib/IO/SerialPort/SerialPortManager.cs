@@ -333,7 +333,7 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
             }
             return await serialPort.BaseStream.ReadAsync(buffer, 0, count, cancellationToken);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             if (_logger.IsEnabled(LogLevel.Debug))
             {
@@ -369,7 +369,7 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
             }
             return c;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             if (_logger.IsEnabled(LogLevel.Debug))
             {
@@ -633,7 +633,7 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
             
             var comPortRegex = new Regex(string.Format("^VID_{0}.PID_{1}", vid, pid), RegexOptions.IgnoreCase);
             var ports = new List<string>();
-            var registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            using var registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
             
             if (registryKey == null)
             {
@@ -643,22 +643,22 @@ public class SerialPortManager : IUPSCoreIO, IDisposable
             
             foreach (string subKeyName in registryKey.GetSubKeyNames())
             {
-                var enumKey = registryKey.OpenSubKey(subKeyName);
+                using var enumKey = registryKey.OpenSubKey(subKeyName);
                 if (enumKey == null) continue;
                 
                 foreach (string instanceSubKeyName in enumKey.GetSubKeyNames())
                 {
                     if (comPortRegex.Match(instanceSubKeyName).Success)
                     {
-                        var instanceKey = enumKey.OpenSubKey(instanceSubKeyName);
+                        using var instanceKey = enumKey.OpenSubKey(instanceSubKeyName);
                         if (instanceKey == null) continue;
                         
                         foreach (string deviceSubKeyName in instanceKey.GetSubKeyNames())
                         {
-                            var deviceKey = instanceKey.OpenSubKey(deviceSubKeyName);
+                            using var deviceKey = instanceKey.OpenSubKey(deviceSubKeyName);
                             if (deviceKey == null) continue;
                             
-                            var paramsKey = deviceKey.OpenSubKey("Device Parameters");
+                            using var paramsKey = deviceKey.OpenSubKey("Device Parameters");
                             if (paramsKey != null)
                             {
                                 var portName = (string)paramsKey.GetValue("PortName");
